@@ -164,6 +164,7 @@ internal class MulticastReceiver
 				Console.WriteLine("<Sent {0}>", encoded.GetString(sendBuf));
 				sw.WriteLine("<Sent {0}>", encoded.GetString(sendBuf));
 				sw.Flush();
+				dummy = seq;
 				}
 				else{
 					 Console.WriteLine("<Received {0} bytes from {1} at {2}>: {3}\r\n",
@@ -179,8 +180,8 @@ internal class MulticastReceiver
 						str);
 					sw.Flush();
 				}
-				// The expected count advances by one per datagram, even after a NACK. For example,
-				// if 5 is expected and 7 arrives, a NACK is sent and 6 is expected next, not 8.
+				// After a NACK the expected count follows the datagram that arrived. For example,
+				// if 5 is expected and 7 arrives, a NACK is sent and 8 is expected next.
 				dummy++;
 				offBoard = true;
 			}
@@ -233,10 +234,10 @@ internal class MulticastReceiver
 		string str ="";
 	    char[] sep = {':'};
 		string[] parsedPacket = data.Split(sep);
-		// This joins every field except the last, so the ':' separators themselves are dropped.
-		// For example, "a:b:12" becomes "ab".
+		// This joins every field except the last with its ':' separators, so only the sequence
+		// is dropped. For example, "a:b:12" becomes "a:b".
 		for (int i = 0; i < parsedPacket.Length-1; ++i){
-		str+=parsedPacket[i];
+		str+=(i == 0 ? "" : ":")+parsedPacket[i];
 		}
 		return str  ;
 		}

@@ -109,6 +109,7 @@ class MulticastSender {
 					packetStats = "<Sent " + bytes.Length + " bytes in " + elapsedTicks + " ticks at " + timeStamp + ">";
 					Console.WriteLine(packetStats + "\r\n");
 					tw.WriteLine(packetStats);
+					tw.Flush();
 					packetSendTimer.Reset();
 					pktNum++;
 				}
