@@ -13,9 +13,9 @@ internal class MulticastReceiver
 	{
 		bool quit = false;
 		bool offBoard = false;
-		// The receive buffer reuses Min_Port's value, so each read takes at most 1024 bytes of a
-		// datagram.
-		int size = Min_Port;
+		// The receive buffer holds 65507 bytes, the largest UDP payload over IPv4, so each
+		// datagram is read whole.
+		int size = 65507;
 		int seq;
 		int dummy =0; //Dummy counter.
 		

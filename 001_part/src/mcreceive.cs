@@ -15,9 +15,9 @@ class MCReceive {
     Socket s;
     IPEndPoint iep, senderep;
     int port;
-    // Receive buffer size reuses MIN_PORT, so 1024 bytes; a longer datagram does not fit in this
-    // buffer.
-    int buflen = MIN_PORT;
+    // Receive buffer size is 65507 bytes, the largest UDP payload over IPv4, so every datagram
+    // fits in this buffer.
+    int buflen = 65507;
     bool done = false;
 
     if (args.Length != 3) {

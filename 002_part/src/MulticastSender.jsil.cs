@@ -79,7 +79,8 @@ class MulticastSender {
 			{
 				packetSendTimer = new Stopwatch();
 				packetSendTimer.Reset();
-				TextWriter tw = new StreamWriter(@"C:\mc_send_log.txt",true);
+				// The receive thread writes replies to the same log, so the writer is synchronized.
+				TextWriter tw = TextWriter.Synchronized(new StreamWriter(@"C:\mc_send_log.txt",true));
 				Socket mcastSock = new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);
 				// The TTL must already be checked to 0..255, the range of the IP header field.
 				mcastSock.SetSocketOption(SocketOptionLevel.IP,SocketOptionName.MulticastTimeToLive,TTL);
@@ -95,7 +96,10 @@ class MulticastSender {
 				{
 					// The packet number is appended after a colon, so typing "hi" as the third
 					// line sends "hi:2" because numbering starts at zero.
-					pkt = Console.ReadLine() + ":" + pktNum;
+					// At the end of the input ReadLine returns null and the sender quits.
+					pkt = Console.ReadLine();
+					if(pkt == null) { quitting = true; continue; }
+					pkt = pkt + ":" + pktNum;
 					tw.WriteLine(pkt);
 					// The timer covers only encoding and the send call, and it is reset after each
 					// packet so the ticks are per packet rather than cumulative.
@@ -113,7 +117,8 @@ class MulticastSender {
 					packetSendTimer.Reset();
 					pktNum++;
 				}
-				receiveThread.Abort();
+				// Thread.Abort is not supported on .NET; closing the socket ends the receive thread's wait.
+				mcastSock.Close();
 				tw.WriteLine("------------END OF TRANSMISSION------------");
 				tw.Flush();
 				tw.Close();
@@ -154,9 +159,9 @@ class MulticastSender {
 				IPEndPoint ipe = new IPEndPoint(IPAddress.Any,65535);
 				EndPoint ep = (EndPoint)ipe;
 				ASCIIEncoding ASCII = new ASCIIEncoding();
-				// The receive buffer holds 1024 bytes, the same value as the lowest port, so each
-				// read takes at most 1024 bytes of a datagram.
-				byte[] incomingBuffer = new byte[Min_Port];
+				// The receive buffer holds 65507 bytes, the largest UDP payload over IPv4, so each
+				// reply is read whole.
+				byte[] incomingBuffer = new byte[65507];
 				sock.Bind(ep);
 				while(true)
 				{
