@@ -12,12 +12,12 @@ internal class MulticastReceiver
 	public static void Main(string[] args)
 	{
 		bool quit = false;
-		bool offBoard = false;
+		bool started = false;
 		// The receive buffer holds 65507 bytes, the largest UDP payload over IPv4, so each
 		// datagram is read whole.
 		int size = 65507;
 		int seq;
-		int dummy =0; //Dummy counter.
+		int expected =0; //Expected sequence number.
 		
 		
 		// Check the number of parameters passed.
@@ -142,29 +142,29 @@ internal class MulticastReceiver
 				//retreive sequnce from packet
 				seq = mc.getSequence(encoded.GetString(buffer, 0, received));
 				
-				// On the first packet offBoard is still false, so the expected count is set to
+				// On the first packet started is still false, so the expected count is set to
 				// that packet's own sequence and the first message never triggers a NACK. From
 				// then on the running counter is the expected value.
-				dummy = mc.initCount(seq,dummy,offBoard);
+				expected = mc.initCount(seq,expected,started);
 
 				//remove sequence from packet for writing to file
 				string str = mc.stripSeq(encoded.GetString(buffer, 0, received));
 				
 				// Only an in-order packet is printed and logged with its payload. An out-of-order
 				// packet is only answered with a NACK.
-				if (seq != dummy){
+				if (seq != expected){
 				string msg="NACK";
 				byte[] sendBuf = encoded.GetBytes(msg);
 				
 				//Put ip  for destination computer here
-				IPEndPoint localEndPoint = new IPEndPoint(Uip, 65535); 
+				IPEndPoint sourceEndPoint = new IPEndPoint(Uip, 65535); 
                 // NACKs go to the source's unicast IP on port 65535, which is above the range
                 // accepted for the listening port.
-                mcSocket.SendTo(sendBuf, 0, sendBuf.Length, SocketFlags.None, localEndPoint);
+                mcSocket.SendTo(sendBuf, 0, sendBuf.Length, SocketFlags.None, sourceEndPoint);
 				Console.WriteLine("<Sent {0}>", encoded.GetString(sendBuf));
 				sw.WriteLine("<Sent {0}>", encoded.GetString(sendBuf));
 				sw.Flush();
-				dummy = seq;
+				expected = seq;
 				}
 				else{
 					 Console.WriteLine("<Received {0} bytes from {1} at {2}>: {3}\r\n",
@@ -182,8 +182,8 @@ internal class MulticastReceiver
 				}
 				// After a NACK the expected count follows the datagram that arrived. For example,
 				// if 5 is expected and 7 arrives, a NACK is sent and 8 is expected next.
-				dummy++;
-				offBoard = true;
+				expected++;
+				started = true;
 			}
 
 			// Tell the socket that we don't want to use it to Multicast anymore.
@@ -249,15 +249,15 @@ internal class MulticastReceiver
 		}
 	}
 	
-	private int initCount(int num, int dummy,bool off)
+	private int initCount(int seq, int expected,bool started)
 	{
 	    try
 		{
-		if(!off){
-		return num;
+		if(!started){
+		return seq;
 		}
 		else{
-		return dummy;
+		return expected;
 		}
 		}
 		catch(Exception e)
