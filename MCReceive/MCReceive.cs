@@ -13,7 +13,7 @@ class MCReceive {
 
   public static int Main(string[] args) {
     Socket s;
-    IPEndPoint iep, senderep;
+    IPEndPoint iep;
     int port;
     // Receive buffer size is 65507 bytes, the largest UDP payload over IPv4, so every datagram
     // fits in this buffer.
@@ -52,10 +52,8 @@ class MCReceive {
       return 1;
     }
 
-    ProtocolType protocol = ProtocolType.Udp;
-
     try {
-      s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, protocol); 
+      s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp); 
 
       // Set before Bind so other listeners can share the same port.
       s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
@@ -66,18 +64,17 @@ class MCReceive {
       // Membership is added after Bind; localip picks the interface that joins the group.
       s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(multiip, localip));
 
-      senderep = new IPEndPoint(IPAddress.Any, 0);
-      // ReceiveFrom overwrites tmpep with each sender's address and port.
-      EndPoint tmpep = (EndPoint)senderep;
+      // ReceiveFrom overwrites senderep with each sender's address and port.
+      EndPoint senderep = new IPEndPoint(IPAddress.Any, 0);
 
       // done is never set, so the lines after the loop are reached only if an exception leaves the
       // loop first.
       while (!done)
       {
 	byte[] msg = new byte[buflen];
-	int msglen = s.ReceiveFrom(msg, 0, buflen, SocketFlags.None, ref tmpep);
+	int msglen = s.ReceiveFrom(msg, 0, buflen, SocketFlags.None, ref senderep);
 	ASCIIEncoding enc = new ASCIIEncoding();
-	Console.WriteLine("Received " + msglen + " bytes from " + tmpep.ToString() + ": " + enc.GetString(msg, 0, msglen));
+	Console.WriteLine("Received " + msglen + " bytes from " + senderep.ToString() + ": " + enc.GetString(msg, 0, msglen));
       }
 
       s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.DropMembership, new MulticastOption(multiip, IPAddress.Any));

@@ -107,10 +107,9 @@ internal class MulticastReceiver
 				new MulticastOption(ip));
 
 			// Create an endpoint to hold the sender's details once data is received.
-			IPEndPoint ep = new IPEndPoint(ip, port);
 			// ReceiveFrom overwrites this with the actual sender's address and port, so it is what
 			// gets printed.
-			EndPoint ep2 = (EndPoint)ep;
+			EndPoint ep = new IPEndPoint(ip, port);
 			
 			sw.WriteLine(DateTime.Now+"\r\n");
 			sw.Flush();
@@ -128,7 +127,7 @@ internal class MulticastReceiver
 					0,
 					size,
 					SocketFlags.None,
-					ref ep2);
+					ref ep);
 
 
 				logTime = DateTime.Now.Hour + ":"  
@@ -153,8 +152,7 @@ internal class MulticastReceiver
 				// Only an in-order packet is printed and logged with its payload. An out-of-order
 				// packet is only answered with a NACK.
 				if (seq != expected){
-				string msg="NACK";
-				byte[] sendBuf = encoded.GetBytes(msg);
+				byte[] sendBuf = encoded.GetBytes("NACK");
 				
 				//Put ip  for destination computer here
 				IPEndPoint sourceEndPoint = new IPEndPoint(Uip, 65535); 
@@ -169,13 +167,13 @@ internal class MulticastReceiver
 				else{
 					 Console.WriteLine("<Received {0} bytes from {1} at {2}>: {3}\r\n",
 						received,
-						ep2.ToString(),
+						ep.ToString(),
 						logTime,
 						str);
 
 					 sw.WriteLine("<Received {0} bytes from {1} at {2}>: {3}\r\n",
 						received,
-						ep2.ToString(),
+						ep.ToString(),
 						logTime,
 						str);
 					sw.Flush();

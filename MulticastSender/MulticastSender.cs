@@ -156,8 +156,7 @@ class MulticastSender {
 			{
 				// Replies are read on local port 65535, which the upper port limit of 65534 keeps
 				// apart from any destination port the user can choose.
-				IPEndPoint ipe = new IPEndPoint(IPAddress.Any,65535);
-				EndPoint ep = (EndPoint)ipe;
+				EndPoint ep = new IPEndPoint(IPAddress.Any,65535);
 				ASCIIEncoding ASCII = new ASCIIEncoding();
 				// The receive buffer holds 65507 bytes, the largest UDP payload over IPv4, so each
 				// reply is read whole.
