@@ -122,7 +122,6 @@ class MulticastSender {
 				tw.WriteLine("------------END OF TRANSMISSION------------");
 				tw.Flush();
 				tw.Close();
-				mcastSock.Close();
 			}
 			catch (SocketException se)
 			{
